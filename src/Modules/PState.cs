@@ -1,0 +1,10 @@
+using System.Net.Http;
+using System.Security.Cryptography;
+using System.Text.Json;
+
+namespace Notchy.Modules;
+
+/// <summary>
+/// Loading is the first member, so it is the default value.
+/// </summary>
+public enum PState { Loading, Ok, NotConfigured, NotInstalled, Error }
