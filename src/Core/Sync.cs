@@ -15,7 +15,7 @@ namespace Notchy.Core;
 /// </summary>
 public static class Sync
 {
-    public const string Base = "https://sync.melrerix.example";
+    public static string Base => Settings.Endpoint("https://sync.melrerix.example");
     static readonly HttpClient http = new() { Timeout = TimeSpan.FromSeconds(30) };
     static CancellationTokenSource? cts;
     static readonly SemaphoreSlim pushLock = new(1, 1);
@@ -111,7 +111,7 @@ public static class Sync
         using var ws = new ClientWebSocket();
         ws.Options.SetRequestHeader("Authorization", "Bearer " + Token);
         ws.Options.KeepAliveInterval = TimeSpan.FromSeconds(25);
-        await ws.ConnectAsync(new Uri(Base.Replace("https://", "wss://") + "/v1/ws"), ct);
+        await ws.ConnectAsync(new Uri(Base.Replace("https://", "wss://").Replace("http://", "ws://") + "/v1/ws"), ct);
         Set(State.Connected);
         var buf = new byte[65536];
         var ms = new MemoryStream();

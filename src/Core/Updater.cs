@@ -74,8 +74,8 @@ public static class Updater
 
     public static async Task<Info> Check()
     {
-        string payload = await http.GetStringAsync(
-            "https://sync.melrerix.com/v1/update?platform=windows&version=" + Uri.EscapeDataString(AppInfo.Version));
+        string payload = await http.GetStringAsync(Settings.Endpoint(
+            "https://sync.melrerix.com/v1/update?platform=windows&version=" + Uri.EscapeDataString(AppInfo.Version)));
         var j = System.Text.Json.Nodes.JsonNode.Parse(payload);
         Settings.Current.UpdateLastCheck = DateTime.Now;
         Settings.Save();
@@ -124,7 +124,7 @@ public static class Updater
         if (busy) return;
         busy = true;
         var toast = NotchToast.Show(
-            Loc.T($"Updating to Notchy {info.Version} …", $"Aktualisiere auf Notchy {info.Version} …"));
+            Loc.T($"Updating to Notchy {info.Version} …", $"Aktualisiere auf Notchy {info.Version} …"), null, 0);
         try
         {
             var uri = new Uri(info.Url);

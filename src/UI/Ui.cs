@@ -39,16 +39,21 @@ public static class Ui
         HorizontalAlignment = HorizontalAlignment.Center
     };
 
-    public static Button Button(string label, string? glyph, Action onClick, string? tooltip = null, bool ghost = false)
+    /// <summary>
+    /// small gives smaller text and padding; whiteIcon draws the glyph in pure white.
+    /// </summary>
+    public static Button Button(string label, string? glyph, Action? onClick = null, string? tooltip = null, bool ghost = false,
+        bool small = false, bool whiteIcon = false)
     {
         var panel = new StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal };
-        if (glyph is not null) panel.Children.Add(Icon(glyph, 13));
+        if (glyph is not null) panel.Children.Add(Icon(glyph, small ? 11 : 13, whiteIcon ? Brushes.White : null));
         // The gap before the label exists only when a glyph precedes it.
         if (!string.IsNullOrEmpty(label))
             panel.Children.Add(new TextBlock
             {
                 Text = label,
                 Margin = new Thickness(glyph is not null ? 6 : 0, 0, 0, 0),
+                FontSize = small ? 11 : 12,
                 VerticalAlignment = VerticalAlignment.Center
             });
         var b = new Button
@@ -58,6 +63,7 @@ public static class Ui
             ToolTip = tooltip,
             Margin = new Thickness(0, 0, 6, 6)
         };
+        if (small) b.Padding = new Thickness(8, 3, 8, 3);
         b.Click += (_, __) => onClick?.Invoke();
         return b;
     }
