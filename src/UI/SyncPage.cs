@@ -28,14 +28,14 @@ public class SyncPage : StackPanel
 
     private void OnStatus() => UpdateStatus();
 
-    private static TextBlock H(string s)
+    internal static TextBlock H(string s)
     {
         var t = Ui.Text(s, 13, null, FontWeights.SemiBold);
         t.Margin = new Thickness(0, 14, 0, 8);
         return t;
     }
 
-    private static TextBlock Note(string s)
+    internal static TextBlock Note(string s)
     {
         var t = Ui.Text(s, 11, Ui.Dim, null, true);
         t.Margin = new Thickness(0, 2, 0, 6);

@@ -53,7 +53,6 @@ public static class Ui
             {
                 Text = label,
                 Margin = new Thickness(glyph is not null ? 6 : 0, 0, 0, 0),
-                FontSize = small ? 11 : 12,
                 VerticalAlignment = VerticalAlignment.Center
             });
         var b = new Button
@@ -63,7 +62,7 @@ public static class Ui
             ToolTip = tooltip,
             Margin = new Thickness(0, 0, 6, 6)
         };
-        if (small) b.Padding = new Thickness(8, 3, 8, 3);
+        if (small) { b.FontSize = 11; b.Padding = new Thickness(8, 3, 8, 3); }
         b.Click += (_, __) => onClick?.Invoke();
         return b;
     }
