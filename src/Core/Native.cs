@@ -43,6 +43,7 @@ public static class Native
     [DllImport("user32.dll")] public static extern bool UnregisterHotKey(nint hwnd, int id);
     [DllImport("user32.dll")] public static extern bool AddClipboardFormatListener(nint hwnd);
     [DllImport("user32.dll")] public static extern bool RemoveClipboardFormatListener(nint hwnd);
+    [DllImport("user32.dll")] public static extern uint GetClipboardSequenceNumber();
 
     public static string ClassOf(nint hwnd)
     {

@@ -22,6 +22,8 @@ public static class ClipboardStore
 
     /// <summary>Formats by which password managers and other apps mark a clip as not for history.</summary>
     static readonly string[] Private = { "ExcludeClipboardContentFromMonitorProcessing", "Clipboard Viewer Ignore" };
+    /// <summary>The clipboard's sequence number right after CopyBack, whose own change is not captured.</summary>
+    static uint copiedBack;
 
     public static void Load()
     {
@@ -32,6 +34,9 @@ public static class ClipboardStore
             Items.AddRange(saved.Where(e => e.Kind != "image" || File.Exists(e.ImagePath)));
         }
         catch { }
+        // Hooked up after loading, as ShelfStore does: every change is on disk at once, since
+        // Windows ending the program at sign-out or shutdown never goes through App.Quit.
+        Updated += Save;
     }
 
     public static void Save()
@@ -44,6 +49,7 @@ public static class ClipboardStore
     {
         try
         {
+            if (Native.GetClipboardSequenceNumber() == copiedBack) return;
             var data = Clipboard.GetDataObject();
             if (data == null || Private.Any(data.GetDataPresent)) return;
             if (data.GetData("CanIncludeInClipboardHistory") is MemoryStream { Length: >= 4 } allowed && BitConverter.ToInt32(allowed.ToArray()) == 0) return;
@@ -155,6 +161,7 @@ public static class ClipboardStore
                 Clipboard.SetFileDropList(list);
             }
             else Clipboard.SetText(entry.Text ?? "");
+            copiedBack = Native.GetClipboardSequenceNumber();
             return true;
         }
         catch { return false; }

@@ -93,15 +93,18 @@ public class ClipboardTests
     }
 
     [Fact]
-    public void SaveThenLoadGivesTheSameEntriesLessThoseWhoseImageIsGone()
+    public void EveryChangeIsOnDiskWithoutSaveAndLoadSkipsEntriesWhoseImageIsGone()
     {
-        ClipboardStore.AddRemote("img", "image", "1×1", Png, "Mac", DateTime.Now.AddMinutes(-2));
-        ClipboardStore.AddRemote("lost", "image", "1×1", Png, "Mac", DateTime.Now.AddMinutes(-1));
+        ClipboardStore.Load();
+        ClipboardStore.Items.Clear();
+        ClipboardStore.AddRemote("img", "image", "1×1", Png, "Mac", DateTime.Now.AddMinutes(-3));
+        ClipboardStore.AddRemote("lost", "image", "1×1", Png, "Mac", DateTime.Now.AddMinutes(-2));
+        ClipboardStore.AddRemote("gone", "text", "x", null, "Mac", DateTime.Now.AddMinutes(-1));
         ClipboardStore.Record("files", null, ["/a/x.txt", "/a/y"], null);
+        ClipboardStore.Remove(Get("gone"), true);
         ClipboardStore.TogglePin(Get("img"));
         var before = ClipboardStore.Items.Where(e => e.Id != "lost")
             .Select(e => (e.Id, e.Kind, e.Text, Files: string.Join("|", e.Files ?? []), e.Source, e.Pinned, e.Time, e.ImageFile)).ToList();
-        ClipboardStore.Save();
         File.Delete(Get("lost").ImagePath!);
         ClipboardStore.Items.Clear();
         ClipboardStore.Load();
