@@ -163,12 +163,15 @@ public class SettingsWindow : Window
             {
                 var box = new PasswordBox { Password = Credentials.Get(key) ?? "", Width = 320, Padding = new Thickness(6, 4, 6, 4) };
                 // An emptied box deletes the key; an unchanged one does nothing.
-                box.LostFocus += (_, _) =>
+                void Store()
                 {
                     if (box.Password == (Credentials.Get(key) ?? "")) return;
                     if (box.Password.Length == 0) Credentials.Delete(key); else Credentials.Set(key, box.Password);
                     Providers.Refresh();
-                };
+                }
+                box.LostFocus += (_, _) => Store();
+                // Closing the window moves no logical focus, so LostFocus never comes for the last box typed in.
+                Closed += (_, _) => Store();
                 card.Children.Add(Row(Loc.T(en, de), box));
             }
             var c = Ui.Card(card);
@@ -212,19 +215,20 @@ public class SettingsWindow : Window
         return c;
     }
 
-    /// <summary>A text box applied when it loses focus or on Enter.</summary>
-    static TextBox Entry(string text, double width, Action<string> apply)
+    /// <summary>A text box applied when it loses focus, on Enter or when the window closes.</summary>
+    TextBox Entry(string text, double width, Action<string> apply)
     {
         var t = new TextBox { Text = text, Width = width, Padding = new Thickness(6, 3, 6, 3), HorizontalAlignment = HorizontalAlignment.Left };
         string last = text;
         void Commit() { if (t.Text != last) { last = t.Text; apply(t.Text); } }
         t.LostFocus += (_, _) => Commit();
         t.KeyDown += (_, e) => { if (e.Key == Key.Enter) Commit(); };
+        Closed += (_, _) => Commit();
         return t;
     }
 
     /// <summary>A number between min and max; anything else puts the last value back.</summary>
-    static TextBox Number(double value, double min, double max, Action<double> apply)
+    TextBox Number(double value, double min, double max, Action<double> apply)
     {
         TextBox? box = null;
         box = Entry(value.ToString(), 90, text =>
