@@ -82,7 +82,9 @@ public static class Sync
                 // delay.
                 if (!Pro.Value) { Set(State.NotPro); await Task.Delay(TimeSpan.FromMinutes(5), ct); continue; }
                 await CatchUp(ct);
-                try { await RunSocket(ct); backoff = 2; }
+                // The server answered, so the next offline error waits 2 s again.
+                backoff = 2;
+                try { await RunSocket(ct); }
                 catch (Exception e) when (e is not OperationCanceledException && e is not UnauthorizedAccessException)
                 {
                     Set(State.Polling, e.Message);
@@ -125,6 +127,7 @@ public static class Sync
             if (!r.EndOfMessage) continue;
             var msg = Encoding.UTF8.GetString(ms.ToArray());
             ms.SetLength(0);
+            bool missed = false;
             try
             {
                 var p = JsonNode.Parse(msg)!;
@@ -133,10 +136,13 @@ public static class Sync
                     case "clip": Receive(p["clip"]!); break;
                     // A hello whose latest_seq is ahead of the stored cursor means clips were
                     // missed while disconnected.
-                    case "hello": if ((long)p["latest_seq"]! > Settings.Current.SyncLastSeq) await CatchUp(ct); break;
+                    case "hello": missed = (long)p["latest_seq"]! > Settings.Current.SyncLastSeq; break;
                 }
             }
             catch { }
+            // Only a malformed message is skipped. A failed catch-up (a revoked device, a network
+            // error) ends the socket like any other failure.
+            if (missed) await CatchUp(ct);
         }
         // Every socket end, even a normal close, leaves by this throw, so the loop polls for about
         // two minutes before reconnecting.

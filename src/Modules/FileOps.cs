@@ -69,8 +69,15 @@ public static class FileOps
                 // Folders are checked first because File.Move and File.Copy expect a file.
                 if (Directory.Exists(src))
                 {
-                    if (move) Directory.Move(src, target);
-                    else CopyDir(src, target);
+                    // Directory.Move cannot cross drives, so a folder moved to another drive is
+                    // copied and then deleted.
+                    var sameDrive = string.Equals(System.IO.Path.GetPathRoot(src), System.IO.Path.GetPathRoot(target), StringComparison.OrdinalIgnoreCase);
+                    if (move && sameDrive) Directory.Move(src, target);
+                    else
+                    {
+                        CopyDir(src, target);
+                        if (move) Directory.Delete(src, true);
+                    }
                 }
                 else if (move) File.Move(src, target);
                 else File.Copy(src, target);

@@ -74,9 +74,9 @@ public class NotchToast : Window
         params (string label, Action? action, bool primary)[] actions)
     {
         // Only one toast exists at a time. A new window is built and slid in only when none is
-        // open. Later calls reuse the open card without sliding it again. Closed clears the field
-        // so the next call builds a fresh window.
-        if (current == null) { current = new NotchToast(); current.Closed += (_, _) => current = null; current.Show(); current.Animate(0); }
+        // open. Later calls reuse the open card without sliding it again. Dismiss and Closed clear
+        // the field so the next call builds a fresh window, even while the old one slides out.
+        if (current == null) { current = new NotchToast(); current.Closed += (s, _) => { if (ReferenceEquals(current, s)) current = null; }; current.Show(); current.Animate(0); }
         var n = current;
         n.title.Text = titleText;
         n.body.Text = bodyText ?? "";
@@ -113,6 +113,7 @@ public class NotchToast : Window
     public void Dismiss()
     {
         autoClose.Stop();
+        if (current == this) current = null;
         // The window closes only after the slide-out finishes. Any exception from Close is
         // ignored.
         Animate(-160, () => { try { Close(); } catch { } });

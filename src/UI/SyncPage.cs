@@ -206,12 +206,14 @@ public class SyncPage : StackPanel
         Children.Add(H(Loc.T("Devices", "Geräte")));
         var list = new StackPanel();
         Children.Add(list);
-        // The list is emptied before the await. A Remove button calls Reload again after revoking,
-        // so the list always reflects the server after a removal.
+        // The list is emptied only after the await, so overlapping reloads never list a device
+        // twice. A Remove button calls Reload again after revoking, so the list always reflects
+        // the server after a removal.
         async System.Threading.Tasks.Task Reload()
         {
+            var devices = await Core.Sync.Devices();
             list.Children.Clear();
-            foreach (var d in await Core.Sync.Devices())
+            foreach (var d in devices)
             {
                 var row = new Grid { Margin = new Thickness(0, 2, 0, 2) };
                 row.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(28) });

@@ -10,6 +10,7 @@ namespace Notchy.UI;
 public class Tray : IDisposable
 {
     private readonly NotifyIcon icon;
+    private Font? bold;
 
     public Tray()
     {
@@ -40,11 +41,14 @@ public class Tray : IDisposable
     private void BuildMenu()
     {
         var menu = icon.ContextMenuStrip!;
+        // The old items are disposed, and the bold font is made once, so reopening leaks nothing.
+        var old = menu.Items.Cast<ToolStripItem>().ToList();
         menu.Items.Clear();
+        old.ForEach(i => i.Dispose());
         var s = Settings.Current;
 
         menu.Items.Add(new ToolStripMenuItem(Loc.T("Open Notch", "Notch öffnen") + "\t" + HotkeySpec.Display(s.Hotkey), null, (_, __) => App.UI(() => NotchManager.Instance!.Toggle()))
-            { Font = new Font(menu.Font, System.Drawing.FontStyle.Bold) });
+            { Font = bold ??= new Font(menu.Font, System.Drawing.FontStyle.Bold) });
         foreach (var m in NotchManager.ModuleOrder)
         {
             // Modules turned off in settings get no entry.
@@ -87,5 +91,6 @@ public class Tray : IDisposable
         // Hidden before disposal so the icon leaves the notification area at once.
         icon.Visible = false;
         icon.Dispose();
+        bold?.Dispose();
     }
 }
