@@ -118,7 +118,7 @@ public class DropView : UserControl
     /// This is a fresh snapshot on each use, so Move reads the current items before it passes new
     /// ones to the store.
     /// </summary>
-    private string[] Paths => System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Select(DropStore.Items, i => i.Path));
+    private string[] Paths => DropStore.Items.Select(i => i.Path).ToArray();
 
     private void Say(string s) => status.Text = s;
 

@@ -46,7 +46,7 @@ public class ShelfView : UserControl {
       // the button only shows with two or more.
       if (e.LeftButton == MouseButtonState.Pressed && ShelfStore.Items.Count > 0)
         DragDrop.DoDragDrop(dragAll, new DataObject(DataFormats.FileDrop,
-          System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Select(ShelfStore.Items, i => i.Path))),
+          ShelfStore.Items.Select(i => i.Path).ToArray()),
           DragDropEffects.Copy | DragDropEffects.Move | DragDropEffects.Link);
     };
     toolbar.Children.Add(clear);

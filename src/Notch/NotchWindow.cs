@@ -236,7 +236,7 @@ public class NotchWindow : Window
         // Ctrl+1..9 on either the number row or the numpad maps to a 0-based index, so Ctrl+3
         // gives 2. Any other key gives -1.
         int n = e.Key is >= Key.D1 and <= Key.D9 ? e.Key - Key.D1 : e.Key is >= Key.NumPad1 and <= Key.NumPad9 ? e.Key - Key.NumPad1 : -1;
-        List<string> ordered = NotchManager.ModuleOrder.Where(m => Settings.Current.Modules.Contains(m.Item1)).Select(m => m.Item1).ToList();
+        List<string> ordered = NotchManager.ModuleOrder.Where(m => Settings.Current.Modules.Contains(m.Id)).Select(m => m.Id).ToList();
         if (n >= 0 && n < ordered.Count) { ShowTab(ordered[n], true); e.Handled = true; return; }
         if (e.Key == Key.OemComma) { NotchManager.Instance.CloseAll(); App.ShowSettings(); e.Handled = true; return; }
         if (e.Key == Key.F && currentTab == "clipboard" && views["clipboard"] is ClipboardView cv)
