@@ -114,8 +114,7 @@ public class NotchManager
         {
             var r = w.Screen.Bounds;
             // An island hides only on a screen whose bounds that window fully covers.
-            var h = full && fr.Left <= r.Left && fr.Top <= r.Top && fr.Right >= r.Right && fr.Bottom >= r.Bottom;
-            w.HiddenForFullscreen = h;
+            w.HiddenForFullscreen = full && fr.Left <= r.Left && fr.Top <= r.Top && fr.Right >= r.Right && fr.Bottom >= r.Bottom;
             w.ReassertTopmost();
         }
     }
@@ -156,8 +155,7 @@ public class NotchManager
         Native.GetCursorPos(out var c);
         // Falls back from the screen under the cursor to the primary screen, then to any island.
         // Returns null only with no islands.
-        var w = windows.FirstOrDefault(w => w.Screen.Bounds.Contains(c.X, c.Y)) ?? windows.FirstOrDefault(w => w.Screen.Primary) ?? windows.FirstOrDefault();
-        return w;
+        return windows.FirstOrDefault(w => w.Screen.Bounds.Contains(c.X, c.Y)) ?? windows.FirstOrDefault(w => w.Screen.Primary) ?? windows.FirstOrDefault();
     }
 
     public void Toggle()

@@ -85,7 +85,7 @@ public class NotchToast : Window
         n.buttons.Children.Clear();
         foreach (var a in actions)
         {
-            var act = a; var btn = Ui.Button(act.label, null, () => act.action?.Invoke(), null, !act.primary);
+            var btn = Ui.Button(a.label, null, () => a.action?.Invoke(), null, !a.primary);
             btn.Margin = new Thickness(6, 0, 0, 0); n.buttons.Children.Add(btn);
         }
         n.buttons.Visibility = actions.Length > 0 ? Visibility.Visible : Visibility.Collapsed;

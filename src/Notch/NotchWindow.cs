@@ -144,7 +144,7 @@ public class NotchWindow : Window
         string first = Settings.Current.LastTab;
         // With no modules enabled this passes null, and ShowTab then shows nothing. remember is
         // false so startup never rewrites LastTab.
-        ShowTab(Settings.Current.Modules.Contains(first) ? first : (Settings.Current.Modules.Count > 0 ? Settings.Current.Modules[0] : null!), false);
+        ShowTab(Settings.Current.Modules.Contains(first) ? first : (Settings.Current.Modules.Count > 0 ? Settings.Current.Modules[0] : null), false);
     }
 
     Border TabButton(string id, string glyph, string name, int index)
@@ -208,7 +208,7 @@ public class NotchWindow : Window
         // switches.
         if (!views.TryGetValue(id, out UserControl? v))
         {
-            UserControl? nv = id switch
+            v = id switch
             {
                 "shelf" => new ShelfView(),
                 "drop" => new DropView(),
@@ -216,8 +216,7 @@ public class NotchWindow : Window
                 "ai" => new AiView(pw - 40),
                 _ => null
             };
-            if (nv is null) return;
-            v = nv;
+            if (v is null) return;
             views[id] = v;
             moduleHost.Children.Add(v);
         }
