@@ -88,7 +88,7 @@ public class ShelfView : UserControl {
     DragEnter += (_, e) => {
       e.Effects = e.Data.GetDataPresent(DataFormats.FileDrop) ? DragDropEffects.Copy : DragDropEffects.None;
       // The accent is read on each drag enter, so a theme change shows on the next drag.
-      dash.Stroke = Ui.Solid(Theme());
+      dash.Stroke = Ui.Solid(Accent());
       e.Handled = true;
     };
     // Effects are set again on every move so that only file drops keep the Copy cursor.
@@ -109,7 +109,7 @@ public class ShelfView : UserControl {
     Rebuild();
   }
 
-  static System.Windows.Media.Color Theme() => Notch.Themes.CurrentAccent;
+  static System.Windows.Media.Color Accent() => Notch.Themes.CurrentAccent;
 
   void Rebuild() {
     wrap.Children.Clear();

@@ -75,7 +75,7 @@ public class SettingsWindow : Window
         var s = Settings.Current;
         var p = new StackPanel { MaxWidth = 620, HorizontalAlignment = HorizontalAlignment.Left };
 
-        p.Children.Add(SyncPage.H(Loc.T("General", "Allgemein")));
+        p.Children.Add(SyncPage.Heading(Loc.T("General", "Allgemein")));
         p.Children.Add(Row(Loc.T("Language", "Sprache"), Choice(
             [("auto", Loc.T("System", "System")), ("en", "English"), ("de", "Deutsch")], s.Language, v =>
             {
@@ -101,7 +101,7 @@ public class SettingsWindow : Window
         p.Children.Add(SyncPage.Note(Loc.T("For example Ctrl+Alt+N. Applied when you leave the field or press Enter.",
                                   "Zum Beispiel Strg+Alt+N. Gilt, sobald du das Feld verlässt oder Enter drückst.")));
 
-        p.Children.Add(SyncPage.H(Loc.T("Island", "Insel")));
+        p.Children.Add(SyncPage.Heading(Loc.T("Island", "Insel")));
         p.Children.Add(Check(Loc.T("Open on hover", "Beim Darüberfahren öffnen"), s.OpenOnHover, v => s.OpenOnHover = v));
         p.Children.Add(Row(Loc.T("Hover delay (ms)", "Verzögerung (ms)"), Number(s.HoverDelayMs, 0, 2000, v => s.HoverDelayMs = (int)v)));
         p.Children.Add(Check(Loc.T("Liquid drop effect", "Tropfen-Effekt"), s.LiquidDrop, v => s.LiquidDrop = v));
@@ -114,14 +114,14 @@ public class SettingsWindow : Window
         p.Children.Add(Row(Loc.T("Panel width", "Panel-Breite"), Number(s.PanelWidth, 400, 1400, v => s.PanelWidth = v)));
         p.Children.Add(Row(Loc.T("Panel height", "Panel-Höhe"), Number(s.PanelHeight, 200, 1000, v => s.PanelHeight = v)));
 
-        p.Children.Add(SyncPage.H(Loc.T("Modules", "Module")));
+        p.Children.Add(SyncPage.Heading(Loc.T("Modules", "Module")));
         var modules = new Dictionary<string, CheckBox>();
         foreach (var m in NotchManager.ModuleDefs)
             p.Children.Add(modules[m.Id] = Check(Loc.T(m.En, m.De), s.Modules.Contains(m.Id),
                 _ => s.Modules = NotchManager.ModuleDefs.Select(d => d.Id).Where(id => modules[id].IsChecked == true).ToList()));
         p.Children.Add(Check(Loc.T("Record clipboard history", "Kopier-Verlauf aufzeichnen"), s.HistoryEnabled, v => { s.HistoryEnabled = v; App.ApplyClipboard(); }));
 
-        p.Children.Add(SyncPage.H(Loc.T("Updates", "Updates")));
+        p.Children.Add(SyncPage.Heading(Loc.T("Updates", "Updates")));
         p.Children.Add(Check(Loc.T("Check for updates automatically", "Automatisch nach Updates suchen"), s.AutoUpdateCheck, v => s.AutoUpdateCheck = v));
         var updateNote = SyncPage.Note("");
         Button? check = null;
@@ -147,7 +147,7 @@ public class SettingsWindow : Window
     UIElement Ai()
     {
         var p = new StackPanel { MaxWidth = 620, HorizontalAlignment = HorizontalAlignment.Left };
-        p.Children.Add(SyncPage.H(Loc.T("AI usage", "KI-Nutzung")));
+        p.Children.Add(SyncPage.Heading(Loc.T("AI usage", "KI-Nutzung")));
         p.Children.Add(SyncPage.Note(Loc.T("The AI cards read billing data with these keys. They are stored encrypted for your Windows account.",
                                   "Die KI-Karten lesen Abrechnungsdaten mit diesen Keys. Sie werden verschlüsselt für dein Windows-Konto gespeichert.")));
         var shown = new Dictionary<string, CheckBox>();

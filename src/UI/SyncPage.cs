@@ -28,7 +28,7 @@ public class SyncPage : StackPanel
 
     private void OnStatus() => UpdateStatus();
 
-    internal static TextBlock H(string s)
+    internal static TextBlock Heading(string s)
     {
         var t = Ui.Text(s, 13, null, FontWeights.SemiBold);
         t.Margin = new Thickness(0, 14, 0, 8);
@@ -70,7 +70,7 @@ public class SyncPage : StackPanel
         // Build hides the message, so callers that rebuild must call Msg after Build, not before.
         message.Visibility = Visibility.Collapsed;
 
-        Children.Add(H(Loc.T("Sync (Pro)", "Sync (Pro)")));
+        Children.Add(Heading(Loc.T("Sync (Pro)", "Sync (Pro)")));
         Children.Add(Note(Loc.T(
             "Syncs your clipboard history end-to-end encrypted between your PCs and Macs. Your passphrase " +
             "never leaves this device – the server only stores encrypted data (max. 200 items / 7 days). " +
@@ -87,7 +87,7 @@ public class SyncPage : StackPanel
 
     private void BuildSignedOut()
     {
-        Children.Add(H(Loc.T("Set up sync on this PC", "Sync auf diesem PC einrichten")));
+        Children.Add(Heading(Loc.T("Set up sync on this PC", "Sync auf diesem PC einrichten")));
 
         var pass1 = new PasswordBox { Padding = new Thickness(6, 4, 6, 4), Margin = new Thickness(0, 2, 0, 6) };
         var pass2 = new PasswordBox { Padding = new Thickness(6, 4, 6, 4), Margin = new Thickness(0, 2, 0, 6) };
@@ -180,7 +180,7 @@ public class SyncPage : StackPanel
         Children.Add(images);
 
         // Pairing
-        Children.Add(H(Loc.T("Pair device", "Gerät koppeln")));
+        Children.Add(Heading(Loc.T("Pair device", "Gerät koppeln")));
         Children.Add(Note(Loc.T(
             "Show a one-time code here and enter it on the new device together with your passphrase (valid 10 minutes).",
             "Zeigt einen Einmal-Code, den du zusammen mit deiner Passphrase auf dem neuen Gerät eingibst (10 Minuten gültig).")));
@@ -203,7 +203,7 @@ public class SyncPage : StackPanel
         Children.Add(codeNote);
 
         // Devices
-        Children.Add(H(Loc.T("Devices", "Geräte")));
+        Children.Add(Heading(Loc.T("Devices", "Geräte")));
         var list = new StackPanel();
         Children.Add(list);
         // The list is emptied only after the await, so overlapping reloads never list a device
@@ -242,27 +242,27 @@ public class SyncPage : StackPanel
         Children.Add(Ui.Button(Loc.T("Refresh", "Aktualisieren"), "\uE72C", () => Run(Reload), small: true));
 
         // Account
-        Children.Add(H(Loc.T("Account", "Konto")));
+        Children.Add(Heading(Loc.T("Account", "Konto")));
         var accId = new TextBox { Text = Settings.Current.SyncAccountId, IsReadOnly = true, BorderThickness = new Thickness(0), Background = Brushes.Transparent, Foreground = Ui.Dim, FontFamily = new FontFamily("Consolas"), FontSize = 12 };
         Children.Add(Ui.Text(Loc.T("Account ID (for support / Pro activation):", "Konto-ID (für Support / Pro-Freischaltung):"), 12));
         Children.Add(accId);
-        var row2 = new WrapPanel { Margin = new Thickness(0, 8, 0, 0) };
+        var accountButtons = new WrapPanel { Margin = new Thickness(0, 8, 0, 0) };
         // Clipboard.SetText can throw while another process holds the clipboard. A failed copy is
         // simply ignored.
-        row2.Children.Add(Ui.Button(Loc.T("Copy ID", "ID kopieren"), "\uE8C8", () => { try { Clipboard.SetText(Settings.Current.SyncAccountId); } catch { } }, small: true));
-        row2.Children.Add(Ui.Button(Loc.T("Sign out this PC", "Diesen PC abmelden"), "\uF3B1", () => Run(async () =>
+        accountButtons.Children.Add(Ui.Button(Loc.T("Copy ID", "ID kopieren"), "\uE8C8", () => { try { Clipboard.SetText(Settings.Current.SyncAccountId); } catch { } }, small: true));
+        accountButtons.Children.Add(Ui.Button(Loc.T("Sign out this PC", "Diesen PC abmelden"), "\uF3B1", () => Run(async () =>
         {
             // SignOut(false) signs out only this PC, while SignOut(true) deletes the account on
             // the server. Both rebuild the page into its signed-out form.
             if (MessageBox.Show(Loc.T("Sign out this PC from sync? Your history stays on this PC.", "Diesen PC vom Sync abmelden? Dein Verlauf bleibt auf diesem PC."), "Notchy", MessageBoxButton.OKCancel) == MessageBoxResult.OK)
             { await Core.Sync.SignOut(false); Build(); }
         }), small: true));
-        row2.Children.Add(Ui.Button(Loc.T("Delete account", "Konto löschen"), "\uE74D", () => Run(async () =>
+        accountButtons.Children.Add(Ui.Button(Loc.T("Delete account", "Konto löschen"), "\uE74D", () => Run(async () =>
         {
             if (MessageBox.Show(Loc.T("Delete the sync account, all devices and all synced items on the server? This cannot be undone.", "Sync-Konto, alle Geräte und alle synchronisierten Einträge auf dem Server löschen? Das kann nicht rückgängig gemacht werden."), "Notchy", MessageBoxButton.OKCancel, MessageBoxImage.Warning) == MessageBoxResult.OK)
             { await Core.Sync.SignOut(true); Build(); }
         }), small: true));
-        Children.Add(row2);
+        Children.Add(accountButtons);
     }
 
     private void UpdateStatus()
