@@ -1,8 +1,3 @@
-using System.Windows;
-using System.Windows.Media;
-using System.Windows.Media.Animation;
-using System.Windows.Threading;
-
 namespace Notchy.Notch;
 
 /// <summary>Geometry-only description of the notch shape.</summary>
